@@ -16,7 +16,7 @@ public class TwitterConnectionOAuth : HttpConnectionOAuth
         try
         {
             string response = "";
-            if (GetContent("GET", new Uri("https://api.twitter.com/1/account/verify_credentials.xml"), null, ref response, null) != HttpStatusCode.OK)
+            if (GetContent("GET", new Uri(Belvetra.りすにんぐついったー.Properties.Settings.Default.TwitterApiUrl + "1/account/verify_credentials.xml"), null, ref response, null) != HttpStatusCode.OK)
             {
                 return null;
             }
@@ -39,13 +39,13 @@ public class TwitterConnectionOAuth : HttpConnectionOAuth
         // The response body comes back through content so the caller can read the new status id.
         args.Add("status", s);
 
-        return GetContent("POST", new Uri("https://api.twitter.com/1/statuses/update.xml"), args, ref content, null);
+        return GetContent("POST", new Uri(Belvetra.りすにんぐついったー.Properties.Settings.Default.TwitterApiUrl + "1/statuses/update.xml"), args, ref content, null);
     }
 
     public HttpStatusCode DeleteTweet(string id)
     {
         string content = "";
         // The id is put into the path as given. The response body is discarded.
-        return GetContent("DELETE", new Uri("http://api.twitter.com/1/statuses/destroy/" + id + ".xml"), null, ref content, null);
+        return GetContent("DELETE", new Uri(Belvetra.りすにんぐついったー.Properties.Settings.Default.TwitterApiUrl + "1/statuses/destroy/" + id + ".xml"), null, ref content, null);
     }
 }

@@ -408,14 +408,14 @@ namespace Belvetra.りすにんぐついったー
             Version myVersion = imyAssembly.GetName().Version;
 
             WebClient client = new WebClient();
-            Version remoteVersion = new Version(client.DownloadString("http://updates.example/version.txt"));
+            Version remoteVersion = new Version(client.DownloadString(Properties.Settings.Default.UpdateUrl + "version.txt"));
             client.Dispose();
 
             if (remoteVersion > myVersion)
             {
                 if (MessageBox.Show("最新版 " + remoteVersion.ToString() + " がリリースされています。ダウンロードしますか？", "りすにんぐついったー", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                 {
-                    System.Diagnostics.Process.Start("http://updates.example/releases/");
+                    System.Diagnostics.Process.Start(Properties.Settings.Default.UpdateUrl + "releases/");
                 }
             }
 
