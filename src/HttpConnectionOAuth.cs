@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
-/// OAuth 1.0a (RFC 5849, HMAC-SHA1) で署名した HTTP 通信を行います
+/// OAuth 1.0a (RFC 5849, HMAC-SHA1) で署名した HTTP 通信
 /// </summary>
 public class HttpConnectionOAuth
 {
@@ -24,17 +24,10 @@ public class HttpConnectionOAuth
     }
 
     /// <summary>
-    /// 署名付きのリクエストを送り、応答の本文を content に入れてステータスを返します(エラーのステータスも例外にしません)
+    /// 応答の本文を content に入れ、ステータスを返します(エラーのステータスも例外にしません)
     /// </summary>
     public HttpStatusCode GetContent(string method, Uri requestUri, Dictionary<string, string> param, ref string content, Dictionary<string, string> headerInfo)
     {
-        List<string> query = new List<string>();
-        if (param != null)
-        {
-            foreach (KeyValuePair<string, string> p in param)
-                query.Add(Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
-        }
-
         Dictionary<string, string> oauth = new Dictionary<string, string>();
         oauth.Add("oauth_consumer_key", consumerKey);
         oauth.Add("oauth_nonce", Guid.NewGuid().ToString("N"));
@@ -44,25 +37,21 @@ public class HttpConnectionOAuth
         if (!String.IsNullOrEmpty(token))
             oauth.Add("oauth_token", token);
 
-        // 署名の基になる文字列: メソッド、URL、全パラメータを名前・値の順に並べたもの
+        List<string> query = new List<string>();
+        foreach (KeyValuePair<string, string> p in param ?? new Dictionary<string, string>())
+            query.Add(Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
         List<string> pairs = new List<string>(query);
         foreach (KeyValuePair<string, string> p in oauth)
-            pairs.Add(Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value));
-        pairs.Sort((a, b) =>
-        {
-            int c = String.CompareOrdinal(a.Split('=')[0], b.Split('=')[0]);
-            return c != 0 ? c : String.CompareOrdinal(a, b);
-        });
+            pairs.Add(p.Key + "=" + Uri.EscapeDataString(p.Value));
+        // 署名の基になる文字列: メソッド、URL、名前順に並べた全パラメータ
+        pairs.Sort((a, b) => String.CompareOrdinal(a.Split('=')[0], b.Split('=')[0]));
         string signatureBase = method + "&" + Uri.EscapeDataString(requestUri.GetLeftPart(UriPartial.Path)) + "&" + Uri.EscapeDataString(String.Join("&", pairs.ToArray()));
         using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Uri.EscapeDataString(consumerSecret) + "&" + Uri.EscapeDataString(tokenSecret ?? ""))))
-        {
             oauth.Add("oauth_signature", Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(signatureBase))));
-        }
 
         List<string> header = new List<string>();
         foreach (KeyValuePair<string, string> p in oauth)
             header.Add(p.Key + "=\"" + Uri.EscapeDataString(p.Value) + "\"");
-
         string body = String.Join("&", query.ToArray());
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(method == "POST" || body.Length == 0 ? requestUri : new Uri(requestUri + "?" + body));
         request.Method = method;
@@ -71,9 +60,8 @@ public class HttpConnectionOAuth
         if (method == "POST")
         {
             request.ContentType = "application/x-www-form-urlencoded";
-            byte[] data = Encoding.ASCII.GetBytes(body);
-            using (Stream stream = request.GetRequestStream())
-                stream.Write(data, 0, data.Length);
+            using (StreamWriter writer = new StreamWriter(request.GetRequestStream()))
+                writer.Write(body);
         }
 
         HttpWebResponse response;
@@ -108,7 +96,7 @@ public class HttpConnectionOAuth
     }
 
     /// <summary>
-    /// PINとリクエストトークンをアクセストークンに交換します。以後の通信はアクセストークンで署名します
+    /// PIN をアクセストークンに交換します。以後の通信はアクセストークンで署名します
     /// </summary>
     public bool GetAccessToken(string pin, out string accessToken, out string accessTokenSecret)
     {

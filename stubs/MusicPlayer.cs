@@ -1,7 +1,7 @@
 // Stand-in for a music player that announces its song to MSN Messenger's "now playing" (WM_COPYDATA to the
 // window of class "MsnMsgrUIManager"). Under Mono no other process can reach the program's window, so this
-// program runs the stand-in server, starts the program's own Main in this process, and sends each line
-// read from standard input ("title<TAB>artist"; an empty line: the player stopped) to its listener window.
+// runs the stand-in server and the program's own Main in one process, and sends each line read from
+// standard input ("title<TAB>artist"; an empty line: the player stopped) to the program's window.
 using System;
 using System.Collections;
 using System.Reflection;
@@ -13,26 +13,14 @@ namespace Stubs
 {
     public static class MusicPlayer
     {
-        [StructLayout(LayoutKind.Sequential)]
-        private struct COPYDATASTRUCT
-        {
-            public IntPtr dwData;
-            public int cbData;
-            public IntPtr lpData;
-        }
-
         [STAThread]
         public static void Main(string[] args)
         {
             new StandInServer(args.Length > 0 ? int.Parse(args[0]) : 8780, args.Length > 1 ? args[1] : "stub_user", args.Length > 2 ? args[2] : "1.0.0.0");
             Thread player = new Thread(() =>
             {
-                string line;
-                while ((line = Console.ReadLine()) != null)
-                {
-                    string[] song = (line + "\t").Split('\t');
-                    Play(song[0], song[1]);
-                }
+                for (string line; (line = Console.ReadLine()) != null; )
+                    Play(line.Split('\t')[0], (line + "\t").Split('\t')[1]);
             });
             player.IsBackground = true;
             player.Start();
@@ -40,9 +28,8 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Sends the song (both blank: stopped) as a player does, to the window of class "MsnMsgrUIManager"
-        /// in this process. Mono's SendMessage to another thread's window returns before the window reads
-        /// the message, so its buffers are left to the process (a few bytes a song).
+        /// Sends the song (both blank: stopped) as a player does. Mono's SendMessage to another thread's window
+        /// returns before the window reads it, so the message's memory is left to the process.
         /// </summary>
         public static bool Play(string title, string artist)
         {
@@ -59,18 +46,15 @@ namespace Stubs
             if (handle == IntPtr.Zero)
                 return false;
 
-            bool playing = title.Length > 0 || artist.Length > 0;
-            string text = "\\0Music\\0" + (playing ? "1" : "0") + "\\0{0} - {1}\\0" + title + "\\0" + artist + "\\0\\0\\0";
-            COPYDATASTRUCT data = new COPYDATASTRUCT();
-            data.dwData = (IntPtr)0x547;
-            data.cbData = (text.Length + 1) * 2;
-            data.lpData = Marshal.StringToHGlobalUni(text);
-            IntPtr lParam = Marshal.AllocHGlobal(Marshal.SizeOf(data));
-            Marshal.StructureToPtr(data, lParam, false);
-            Assembly forms = typeof(NativeWindow).Assembly;
-            Type msg = forms.GetType("System.Windows.Forms.Msg");
-            forms.GetType("System.Windows.Forms.XplatUI").GetMethod("SendMessage", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null)
-                .Invoke(null, new object[] { handle, Enum.ToObject(msg, 0x4A), IntPtr.Zero, lParam });
+            string text = "\\0Music\\0" + (title + artist == "" ? "0" : "1") + "\\0{0} - {1}\\0" + title + "\\0" + artist + "\\0\\0\\0";
+            // COPYDATASTRUCT: dwData 0x547, cbData, lpData
+            IntPtr data = Marshal.AllocHGlobal(3 * IntPtr.Size);
+            Marshal.WriteIntPtr(data, (IntPtr)0x547);
+            Marshal.WriteInt32(data, IntPtr.Size, (text.Length + 1) * 2);
+            Marshal.WriteIntPtr(data, 2 * IntPtr.Size, Marshal.StringToHGlobalUni(text));
+            Type msg = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
+            typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethod("SendMessage", BindingFlags.Static | BindingFlags.NonPublic, null, new Type[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null)
+                .Invoke(null, new object[] { handle, Enum.ToObject(msg, 0x4A), IntPtr.Zero, data });
             return true;
         }
     }

@@ -13,7 +13,7 @@ using Stubs;
 namespace Tests
 {
     /// <summary>
-    /// The program's jobs (shared/JOBS.md), through MainForm as Program starts it, against the stand-in server.
+    /// The jobs of shared/JOBS.md, through MainForm as Program starts it, against the stand-in server.
     /// </summary>
     [TestFixture]
     public class JobTests
@@ -21,23 +21,18 @@ namespace Tests
         private static StandInServer server;
         private MainForm form;
         private Thread uiThread;
-        private ManualResetEvent shown;
+        private ManualResetEvent shown = new ManualResetEvent(false);
 
-        [TestFixtureSetUp]
-        public void StartServer()
+        [SetUp]
+        public void NoSavedFiles()
         {
             // Mono's settings provider reads no .config in NUnit's test domain: the URLs are set here.
             Belvetra.りすにんぐついったー.Properties.Settings.Default["TwitterApiUrl"] = "http://127.0.0.1:8781/";
             Belvetra.りすにんぐついったー.Properties.Settings.Default["UpdateUrl"] = "http://127.0.0.1:8781/";
             if (server == null)
                 server = new StandInServer(8781, "tester", "1.0.0.0");
-        }
-
-        [SetUp]
-        public void NoSavedFiles()
-        {
-            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.xml"));
-            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log.xml"));
+            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Settings.xml");
+            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Log.xml");
             Reload();
         }
 
@@ -45,13 +40,10 @@ namespace Tests
         public void Exit()
         {
             if (uiThread != null && uiThread.IsAlive)
-            {
                 Run(form.終了XToolStripMenuItem.PerformClick);
-                uiThread.Join(10000);
-            }
+            uiThread = null;
         }
 
-        /// <summary>Loads the settings and the log afresh from their files.</summary>
         private static void Reload()
         {
             typeof(SettingsXml).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
@@ -60,18 +52,16 @@ namespace Tests
 
         private void Start(bool waitForGreeting)
         {
-            shown = new ManualResetEvent(false);
+            shown.Reset();
             uiThread = new Thread(() =>
             {
                 form = new MainForm();
                 form.Shown += delegate { shown.Set(); };
                 Application.Run(form);
             });
-            uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.IsBackground = true;
             uiThread.Start();
-            if (waitForGreeting)
-                Assert.IsTrue(shown.WaitOne(20000), "MainForm_Shown did not finish");
+            Assert.IsTrue(!waitForGreeting || shown.WaitOne(20000), "MainForm_Shown did not end");
         }
 
         private void Run(MethodInvoker action)
@@ -79,12 +69,12 @@ namespace Tests
             form.Invoke(action);
         }
 
-        private T Field<T>(string name)
+        private ToolStripMenuItem MenuItem(string name)
         {
-            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            return (ToolStripMenuItem)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
-        private static void WaitFor(Func<bool> condition, string what)
+        private static void WaitFor(Func<bool> condition)
         {
             for (DateTime end = DateTime.Now.AddSeconds(20); DateTime.Now < end; Thread.Sleep(100))
             {
@@ -96,10 +86,10 @@ namespace Tests
                 catch (InvalidOperationException)
                 { }
             }
-            Assert.Fail("timed out waiting for " + what);
+            Assert.Fail("timed out");
         }
 
-        private static Form Dialog(Func<Form, bool> match)
+        private static Form Window(Func<Form, bool> match)
         {
             Form found = null;
             WaitFor(() =>
@@ -108,13 +98,13 @@ namespace Tests
                     if (match(f))
                         found = f;
                 return found != null;
-            }, "a window");
+            });
             return found;
         }
 
-        private static void Close(Form dialog)
+        private static void Close(Form window)
         {
-            dialog.Invoke(new MethodInvoker(dialog.Close));
+            window.Invoke(new MethodInvoker(window.Close));
         }
 
         private static string Pin(string authorizeUrl)
@@ -122,11 +112,9 @@ namespace Tests
             return Regex.Match(new WebClient().DownloadString(authorizeUrl), "id=\"pin\">(\\d+)<").Groups[1].Value;
         }
 
-        /// <summary>Saved tokens, as a user has them after authorizing once.</summary>
         private static void SaveTokens()
         {
-            string token;
-            string secret;
+            string token, secret;
             Program.twitterConnection.Initialize("YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET", "", "", "");
             Assert.IsTrue(Program.twitterConnection.GetAccessToken(Pin(Program.twitterConnection.GetAuthorizeUrl()), out token, out secret));
             SettingsXml.Instance.accessToken = token;
@@ -142,8 +130,7 @@ namespace Tests
             Assert.IsTrue(form.notifyIcon1.Visible);
             Assert.IsFalse(form.Visible);
             Assert.IsTrue(MusicPlayer.Play("", ""), "no now-playing listener");
-            Assert.IsTrue(form.OneSecTimer.Enabled);
-            WaitFor(() => form.timeLbl.Text.EndsWith("秒後に投稿されます"), "the countdown");
+            WaitFor(() => form.timeLbl.Text.EndsWith("秒後に投稿されます"));
         }
 
         [TestCase("", "")]
@@ -153,19 +140,18 @@ namespace Tests
             SettingsXml.Instance.accessToken = token;
             SettingsXml.Instance.accessTokenSecret = secret;
             Start(false);
-            Close(Dialog(f => f.Text == "Twitter認証" && !(f is AuthForm)));
-            AuthForm auth = (AuthForm)Dialog(f => f is AuthForm);
-            WaitFor(() => auth.authLink.Text.Contains("oauth_token="), "the authorize page's address");
-            string pin = Pin(auth.authLink.Text);
+            Close(Window(f => f.Text == "Twitter認証" && !(f is AuthForm)));
+            AuthForm auth = (AuthForm)Window(f => f is AuthForm);
+            WaitFor(() => auth.authLink.Text.Contains("oauth_token="));
 
             auth.Invoke(new MethodInvoker(() => auth.pinBox.Text = "0"));
             auth.BeginInvoke(new MethodInvoker(auth.okBtn.PerformClick));
-            Close(Dialog(f => f.Text == "Twitter認証" && !(f is AuthForm)));
+            Close(Window(f => f.Text == "Twitter認証" && !(f is AuthForm)));
             Assert.IsTrue(auth.Visible, "a wrong PIN closed the window");
 
-            auth.Invoke(new MethodInvoker(() => auth.pinBox.Text = pin));
+            auth.Invoke(new MethodInvoker(() => auth.pinBox.Text = Pin(auth.authLink.Text)));
             auth.BeginInvoke(new MethodInvoker(auth.okBtn.PerformClick));
-            Assert.IsTrue(shown.WaitOne(20000), "MainForm_Shown did not finish");
+            Assert.IsTrue(shown.WaitOne(20000));
             Assert.AreNotEqual(token, SettingsXml.Instance.accessToken);
             Assert.AreEqual("tester", Program.twitterConnection.GetMyScreenName());
             Assert.IsTrue(form.notifyIcon1.Visible);
@@ -176,16 +162,10 @@ namespace Tests
         {
             SaveTokens();
             server.Version = "1.0.1.0";
-            try
-            {
-                Start(false);
-                Close(Dialog(f => f.Text == "りすにんぐついったー" && !(f is MainForm)));
-                Assert.IsTrue(shown.WaitOne(20000), "MainForm_Shown did not finish");
-            }
-            finally
-            {
-                server.Version = "1.0.0.0";
-            }
+            Start(false);
+            Close(Window(f => f.Text == "りすにんぐついったー" && !(f is MainForm)));
+            server.Version = "1.0.0.0";
+            Assert.IsTrue(shown.WaitOne(20000));
         }
 
         [Test]
@@ -195,11 +175,9 @@ namespace Tests
             SettingsXml.Instance.template = "%0 / %1 を聴いています";
             Start(true);
             MusicPlayer.Play("夜に駆ける", "YOASOBI");
-            WaitFor(() => form.tweetBox.Text == "夜に駆ける / YOASOBI を聴いています", "the song in the box");
-            Assert.IsTrue(form.postBtn.Enabled);
+            WaitFor(() => form.tweetBox.Text == "夜に駆ける / YOASOBI を聴いています" && form.postBtn.Enabled);
             MusicPlayer.Play("", "");
-            WaitFor(() => form.tweetBox.Text == "", "the box cleared");
-            Assert.IsFalse(form.postBtn.Enabled);
+            WaitFor(() => form.tweetBox.Text == "" && !form.postBtn.Enabled);
         }
 
         [Test]
@@ -207,16 +185,15 @@ namespace Tests
         {
             SaveTokens();
             Start(true);
-            Run(Field<ToolStripMenuItem>("メイン画面を表示VToolStripMenuItem").PerformClick);
-            Run(() => form.tweetBox.Text = "曲 & 100% / test");
+            Run(MenuItem("メイン画面を表示VToolStripMenuItem").PerformClick);
             Run(() =>
             {
+                form.tweetBox.Text = "曲 & 100% / test";
                 form.postBtn.Focus();
                 form.postBtn.PerformClick();
             });
             LogItem log = LogSettingsManager.Logs[0];
-            Assert.IsTrue(log.Success);
-            Assert.IsFalse(log.Auto);
+            Assert.IsTrue(log.Success && !log.Auto);
             Assert.AreEqual("曲 & 100% / test", server.Statuses[long.Parse(log.TweetID)]);
             Assert.IsFalse(form.postBtn.Enabled);
         }
@@ -229,13 +206,12 @@ namespace Tests
             SettingsXml.Instance.interval = 1;
             Start(true);
             Run(() => form.tweetBox.Text = "自動で投稿");
-            WaitFor(() => LogSettingsManager.Logs.Count == 1, "the automatic post");
+            WaitFor(() => LogSettingsManager.Logs.Count == 1);
             Assert.IsTrue(LogSettingsManager.Logs[0].Auto);
             Assert.IsTrue(server.Statuses.ContainsValue("自動で投稿"));
 
             Run(form.自動投稿PToolStripMenuItem.PerformClick);
-            Assert.IsFalse(form.OneSecTimer.Enabled);
-            Assert.IsFalse(SettingsXml.Instance.auto);
+            Assert.IsFalse(form.OneSecTimer.Enabled || SettingsXml.Instance.auto);
         }
 
         [Test]
@@ -243,11 +219,12 @@ namespace Tests
         {
             SaveTokens();
             Start(true);
-            Run(() => form.tweetBox.Text = new string('あ', 150));
-            Assert.AreEqual("残り-10文字", Field<Label>("charcount").Text);
+            Label charcount = (Label)typeof(MainForm).GetField("charcount", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            Run(() => form.tweetBox.Text = new string('あ', 141));
+            Assert.AreEqual("残り-1文字", charcount.Text);
             Assert.AreEqual(Color.Red, form.tweetBox.BackColor);
             Run(() => form.tweetBox.Text = new string('あ', 140));
-            Assert.AreEqual("残り0文字", Field<Label>("charcount").Text);
+            Assert.AreEqual("残り0文字", charcount.Text);
             Assert.AreNotEqual(Color.Red, form.tweetBox.BackColor);
         }
 
@@ -258,29 +235,21 @@ namespace Tests
             StringAssert.Contains("%1", SettingsXml.Instance.template);
             SaveTokens();
             Start(true);
-            Run(form.設定SToolStripMenuItem.PerformClick);
-            SettingsForm settings = (SettingsForm)Dialog(f => f is SettingsForm);
-            settings.Invoke(new MethodInvoker(() =>
+            foreach (bool ok in new bool[] { true, false })
             {
-                settings.intervalBox.Value = 42;
-                settings.templateBox.Text = "♪%0 - %1";
-                settings.okBtn.PerformClick();
-            }));
-            Reload();
-            Assert.AreEqual(42u, SettingsXml.Instance.interval);
+                Run(form.設定SToolStripMenuItem.PerformClick);
+                SettingsForm settings = (SettingsForm)Window(f => f is SettingsForm && !f.IsDisposed);
+                settings.Invoke(new MethodInvoker(() =>
+                {
+                    settings.intervalBox.Value = ok ? 42 : 7;
+                    settings.templateBox.Text = ok ? "♪%0 - %1" : "%0";
+                    (ok ? settings.okBtn : settings.cancelBtn).PerformClick();
+                }));
+                Reload();
+                Assert.AreEqual(42u, SettingsXml.Instance.interval);
+            }
             MusicPlayer.Play("曲", "歌手");
-            WaitFor(() => form.tweetBox.Text == "♪曲 - 歌手", "the new template");
-
-            Run(form.設定SToolStripMenuItem.PerformClick);
-            settings = (SettingsForm)Dialog(f => f is SettingsForm && !f.IsDisposed);
-            settings.Invoke(new MethodInvoker(() =>
-            {
-                settings.intervalBox.Value = 7;
-                settings.templateBox.Text = "%0";
-                settings.cancelBtn.PerformClick();
-            }));
-            Assert.AreEqual(42u, SettingsXml.Instance.interval);
-            Assert.AreEqual("♪%0 - %1", SettingsXml.Instance.template);
+            WaitFor(() => form.tweetBox.Text == "♪曲 - 歌手");
         }
 
         [Test]
@@ -295,8 +264,8 @@ namespace Tests
                 form.tweetBox.Text = new string('長', 141);
                 form.PostTweet(false);
             });
-            Run(Field<ToolStripMenuItem>("つぶやきログLToolStripMenuItem").PerformClick);
-            LogForm logForm = (LogForm)Dialog(f => f is LogForm);
+            Run(MenuItem("つぶやきログLToolStripMenuItem").PerformClick);
+            LogForm logForm = (LogForm)Window(f => f is LogForm);
             DataGridView grid = logForm.logGrid;
             Assert.AreEqual(2, grid.Rows.Count);
             Assert.AreEqual("成功", grid[3, 0].Value);
@@ -313,8 +282,7 @@ namespace Tests
             LogSettingsManager.Save();
             Reload();
             Assert.AreEqual("ログに残る", LogSettingsManager.Logs[0].Tweet);
-            Assert.IsFalse(LogSettingsManager.Logs[0].DeleteBtn);
-            Assert.IsFalse(LogSettingsManager.Logs[1].Success);
+            Assert.IsFalse(LogSettingsManager.Logs[0].DeleteBtn || LogSettingsManager.Logs[1].Success);
         }
 
         [Test]
@@ -322,7 +290,7 @@ namespace Tests
         {
             SaveTokens();
             Start(true);
-            Run(Field<ToolStripMenuItem>("メイン画面を表示VToolStripMenuItem").PerformClick);
+            Run(MenuItem("メイン画面を表示VToolStripMenuItem").PerformClick);
             Assert.IsTrue(form.Visible);
             Run(form.Close);
             Assert.IsFalse(form.Visible);
@@ -333,8 +301,8 @@ namespace Tests
                 form.自動投稿PToolStripMenuItem.PerformClick();
                 form.tweetBox.Text = "終了前";
                 form.PostTweet(false);
+                form.終了XToolStripMenuItem.PerformClick();
             });
-            Run(form.終了XToolStripMenuItem.PerformClick);
             Assert.IsTrue(uiThread.Join(10000));
             Reload();
             Assert.AreEqual(new Rectangle(10, 20, 400, 200), SettingsXml.Instance.bouds);

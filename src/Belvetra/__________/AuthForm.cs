@@ -32,75 +32,36 @@ namespace Belvetra.りすにんぐついったー
             this.okBtn = new System.Windows.Forms.Button();
             this.cancelBtn = new System.Windows.Forms.Button();
             this.SuspendLayout();
-            //
-            //label1
-            //
             this.label1.AutoSize = true;
             this.label1.Location = new System.Drawing.Point(10, 10);
-            this.label1.Name = "label1";
             this.label1.Text = "次のページを開いてアプリケーションを許可してください ：";
-            //
-            //authLink
-            //
             this.authLink.Location = new System.Drawing.Point(10, 30);
-            this.authLink.Name = "authLink";
             this.authLink.Size = new System.Drawing.Size(380, 30);
-            this.authLink.TabIndex = 0;
             this.authLink.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.authLink_LinkClicked);
-            //
-            //label2
-            //
             this.label2.AutoSize = true;
             this.label2.Location = new System.Drawing.Point(10, 70);
-            this.label2.Name = "label2";
             this.label2.Text = "表示された PIN ：";
-            //
-            //pinBox
-            //
             this.pinBox.Location = new System.Drawing.Point(110, 67);
-            this.pinBox.Name = "pinBox";
             this.pinBox.Size = new System.Drawing.Size(120, 19);
-            this.pinBox.TabIndex = 1;
-            //
-            //okBtn
-            //
             this.okBtn.Location = new System.Drawing.Point(234, 100);
-            this.okBtn.Name = "okBtn";
             this.okBtn.Size = new System.Drawing.Size(75, 23);
-            this.okBtn.TabIndex = 2;
             this.okBtn.Text = "認証";
             this.okBtn.Click += new System.EventHandler(this.okBtn_Click);
-            //
-            //cancelBtn
-            //
             this.cancelBtn.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this.cancelBtn.Location = new System.Drawing.Point(315, 100);
-            this.cancelBtn.Name = "cancelBtn";
             this.cancelBtn.Size = new System.Drawing.Size(75, 23);
-            this.cancelBtn.TabIndex = 3;
             this.cancelBtn.Text = "キャンセル";
-            //
-            //AuthForm
-            //
             this.AcceptButton = this.okBtn;
             this.CancelButton = this.cancelBtn;
             this.ClientSize = new System.Drawing.Size(400, 133);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.authLink);
-            this.Controls.Add(this.label2);
-            this.Controls.Add(this.pinBox);
-            this.Controls.Add(this.okBtn);
-            this.Controls.Add(this.cancelBtn);
+            this.Controls.AddRange(new System.Windows.Forms.Control[] { this.label1, this.authLink, this.label2, this.pinBox, this.okBtn, this.cancelBtn });
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
             this.Name = "AuthForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Twitter認証";
             this.Load += new System.EventHandler(this.AuthForm_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
-
         }
 
         #endregion

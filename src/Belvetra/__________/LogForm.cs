@@ -34,9 +34,6 @@ namespace Belvetra.りすにんぐついったー
             this.deleteColumn = new System.Windows.Forms.DataGridViewButtonColumn();
             ((System.ComponentModel.ISupportInitialize)(this.logGrid)).BeginInit();
             this.SuspendLayout();
-            //
-            //logGrid
-            //
             this.logGrid.AllowUserToAddRows = false;
             this.logGrid.AllowUserToDeleteRows = false;
             this.logGrid.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
@@ -46,39 +43,18 @@ namespace Belvetra.りすにんぐついったー
             this.successColumn,
             this.deleteColumn});
             this.logGrid.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.logGrid.Name = "logGrid";
             this.logGrid.ReadOnly = true;
             this.logGrid.RowHeadersVisible = false;
-            this.logGrid.TabIndex = 0;
             this.logGrid.CellContentClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.logGrid_CellContentClick);
-            //
-            //dateColumn
-            //
             this.dateColumn.HeaderText = "日時";
             this.dateColumn.Width = 120;
-            //
-            //tweetColumn
-            //
             this.tweetColumn.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
             this.tweetColumn.HeaderText = "つぶやき";
-            //
-            //autoColumn
-            //
             this.autoColumn.HeaderText = "投稿";
             this.autoColumn.Width = 50;
-            //
-            //successColumn
-            //
             this.successColumn.HeaderText = "結果";
             this.successColumn.Width = 50;
-            //
-            //deleteColumn
-            //
-            this.deleteColumn.HeaderText = "";
             this.deleteColumn.Width = 50;
-            //
-            //LogForm
-            //
             this.ClientSize = new System.Drawing.Size(520, 260);
             this.Controls.Add(this.logGrid);
             this.Name = "LogForm";
@@ -86,7 +62,6 @@ namespace Belvetra.りすにんぐついったー
             this.Load += new System.EventHandler(this.LogForm_Load);
             ((System.ComponentModel.ISupportInitialize)(this.logGrid)).EndInit();
             this.ResumeLayout(false);
-
         }
 
         #endregion

@@ -21,8 +21,6 @@ namespace Belvetra.りすにんぐついったー
         /// <summary>リスナーのスレッドで発生します</summary>
         public event OnReceiveMsnCommandEventHandler ReceiveMsnCommand;
 
-        private const int WM_COPYDATA = 0x004A;
-
         [StructLayout(LayoutKind.Sequential)]
         private struct COPYDATASTRUCT
         {
@@ -57,6 +55,7 @@ namespace Belvetra.りすにんぐついったー
 
             protected override void WndProc(ref Message m)
             {
+                const int WM_COPYDATA = 0x004A;
                 if (m.Msg == WM_COPYDATA)
                 {
                     COPYDATASTRUCT data = (COPYDATASTRUCT)Marshal.PtrToStructure(m.LParam, typeof(COPYDATASTRUCT));
@@ -71,17 +70,18 @@ namespace Belvetra.りすにんぐついったー
 
         public void Start()
         {
-            ManualResetEvent created = new ManualResetEvent(false);
-            Thread thread = new Thread(() =>
+            using (ManualResetEvent created = new ManualResetEvent(false))
             {
-                window = new MsnWindow(this);
-                created.Set();
-                Application.Run();
-            });
-            thread.IsBackground = true;
-            thread.Start();
-            created.WaitOne();
-            created.Close();
+                Thread thread = new Thread(() =>
+                {
+                    window = new MsnWindow(this);
+                    created.Set();
+                    Application.Run();
+                });
+                thread.IsBackground = true;
+                thread.Start();
+                created.WaitOne();
+            }
         }
 
         private void Receive(string message)

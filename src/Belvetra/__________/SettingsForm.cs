@@ -30,69 +30,30 @@ namespace Belvetra.りすにんぐついったー
             this.cancelBtn = new System.Windows.Forms.Button();
             ((System.ComponentModel.ISupportInitialize)(this.intervalBox)).BeginInit();
             this.SuspendLayout();
-            //
-            //label1
-            //
             this.label1.AutoSize = true;
             this.label1.Location = new System.Drawing.Point(10, 12);
-            this.label1.Name = "label1";
             this.label1.Text = "自動投稿の間隔(秒) ：";
-            //
-            //intervalBox
-            //
             this.intervalBox.Location = new System.Drawing.Point(140, 10);
             this.intervalBox.Maximum = new decimal(86400);
             this.intervalBox.Minimum = new decimal(1);
-            this.intervalBox.Name = "intervalBox";
             this.intervalBox.Size = new System.Drawing.Size(80, 19);
-            this.intervalBox.TabIndex = 0;
-            this.intervalBox.Value = new decimal(1);
-            //
-            //label2
-            //
             this.label2.AutoSize = true;
             this.label2.Location = new System.Drawing.Point(10, 40);
-            this.label2.Name = "label2";
             this.label2.Text = "テンプレート(%0 = 曲名、%1 = アーティスト) ：";
-            //
-            //templateBox
-            //
             this.templateBox.Location = new System.Drawing.Point(10, 58);
             this.templateBox.Multiline = true;
-            this.templateBox.Name = "templateBox";
             this.templateBox.Size = new System.Drawing.Size(330, 50);
-            this.templateBox.TabIndex = 1;
-            //
-            //okBtn
-            //
             this.okBtn.Location = new System.Drawing.Point(184, 116);
-            this.okBtn.Name = "okBtn";
             this.okBtn.Size = new System.Drawing.Size(75, 23);
-            this.okBtn.TabIndex = 2;
             this.okBtn.Text = "OK";
             this.okBtn.Click += new System.EventHandler(this.okBtn_Click);
-            //
-            //cancelBtn
-            //
             this.cancelBtn.Location = new System.Drawing.Point(265, 116);
-            this.cancelBtn.Name = "cancelBtn";
             this.cancelBtn.Size = new System.Drawing.Size(75, 23);
-            this.cancelBtn.TabIndex = 3;
             this.cancelBtn.Text = "キャンセル";
             this.cancelBtn.Click += new System.EventHandler(this.cancelBtn_Click);
-            //
-            //SettingsForm
-            //
             this.ClientSize = new System.Drawing.Size(350, 149);
-            this.Controls.Add(this.label1);
-            this.Controls.Add(this.intervalBox);
-            this.Controls.Add(this.label2);
-            this.Controls.Add(this.templateBox);
-            this.Controls.Add(this.okBtn);
-            this.Controls.Add(this.cancelBtn);
+            this.Controls.AddRange(new System.Windows.Forms.Control[] { this.label1, this.intervalBox, this.label2, this.templateBox, this.okBtn, this.cancelBtn });
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
             this.Name = "SettingsForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "設定";
@@ -100,7 +61,6 @@ namespace Belvetra.りすにんぐついったー
             ((System.ComponentModel.ISupportInitialize)(this.intervalBox)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
-
         }
 
         #endregion
