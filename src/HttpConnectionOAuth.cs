@@ -5,9 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 
-/// <summary>
-/// OAuth 1.0a (RFC 5849, HMAC-SHA1) で署名した HTTP 通信
-/// </summary>
+/// <summary>OAuth 1.0a (RFC 5849, HMAC-SHA1) で署名した HTTP 通信</summary>
 public class HttpConnectionOAuth
 {
     private string consumerKey;
@@ -23,9 +21,7 @@ public class HttpConnectionOAuth
         this.tokenSecret = accessTokenSecret;
     }
 
-    /// <summary>
-    /// 応答の本文を content に入れ、ステータスを返します(エラーのステータスも例外にしません)
-    /// </summary>
+    /// <summary>エラーのステータスも例外にせず返します</summary>
     public HttpStatusCode GetContent(string method, Uri requestUri, Dictionary<string, string> param, ref string content, Dictionary<string, string> headerInfo)
     {
         Dictionary<string, string> oauth = new Dictionary<string, string>();
@@ -83,9 +79,7 @@ public class HttpConnectionOAuth
         }
     }
 
-    /// <summary>
-    /// リクエストトークンを取得し、認証ページのアドレスを返します(失敗したらnullを返します)
-    /// </summary>
+    /// <summary>リクエストトークンを取得し、認証ページのアドレスを返します(失敗したらnull)</summary>
     public string GetAuthorizeUrl()
     {
         this.token = "";
@@ -95,9 +89,7 @@ public class HttpConnectionOAuth
         return Belvetra.りすにんぐついったー.Properties.Settings.Default.TwitterApiUrl + "oauth/authorize?oauth_token=" + Uri.EscapeDataString(token);
     }
 
-    /// <summary>
-    /// PIN をアクセストークンに交換します。以後の通信はアクセストークンで署名します
-    /// </summary>
+    /// <summary>PIN をアクセストークンに交換し、以後それで署名します</summary>
     public bool GetAccessToken(string pin, out string accessToken, out string accessTokenSecret)
     {
         bool ok = GetToken("oauth/access_token", "oauth_verifier", pin);

@@ -27,10 +27,8 @@ namespace Stubs
             typeof(Belvetra.りすにんぐついったー.MainForm).Assembly.EntryPoint.Invoke(null, null);
         }
 
-        /// <summary>
-        /// Sends the song (both blank: stopped) as a player does. Mono's SendMessage to another thread's window
-        /// returns before the window reads it, so the message's memory is left to the process.
-        /// </summary>
+        // Sends the song (both blank: stopped) as a player does. Mono's SendMessage to another thread's window
+        // returns before the window reads it, so the message's memory is left to the process.
         public static bool Play(string title, string artist)
         {
             IntPtr handle = IntPtr.Zero;

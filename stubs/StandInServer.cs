@@ -15,14 +15,12 @@ namespace Stubs
 {
     public class StandInServer
     {
-        /// <summary>What version.txt answers.</summary>
         public string Version;
         private readonly string root;
         private readonly string screenName;
-        private readonly Random random = new Random();
         // token: { secret, PIN }; an access token has no PIN
         private readonly Dictionary<string, string[]> tokens = new Dictionary<string, string[]>();
-        private readonly SortedDictionary<long, string> statuses = new SortedDictionary<long, string>();
+        public readonly SortedDictionary<long, string> Statuses = new SortedDictionary<long, string>();
         private long lastId = 1000;
 
         public StandInServer(int port, string screenName, string version)
@@ -42,21 +40,13 @@ namespace Stubs
             thread.Start();
         }
 
-        /// <summary>The user's statuses now, by id.</summary>
-        public Dictionary<long, string> Statuses
-        {
-            get { lock (this) return new Dictionary<long, string>(statuses); }
-        }
-
         private void Serve(HttpListenerContext context)
         {
             int status = 200;
-            string body;
-            lock (this)
-                body = Handle(context.Request, ref status);
+            string body = Handle(context.Request, ref status);
             byte[] data = Encoding.UTF8.GetBytes(body);
             context.Response.StatusCode = status;
-            context.Response.ContentType = (body.StartsWith("<?xml") ? "text/xml" : body.StartsWith("<") ? "text/html" : "text/plain") + "; charset=utf-8";
+            context.Response.ContentType = (body.StartsWith("<html>") ? "text/html" : "text/xml") + "; charset=utf-8";
             context.Response.OutputStream.Write(data, 0, data.Length);
             context.Response.Close();
         }
@@ -77,14 +67,9 @@ namespace Stubs
             if (path == "/version.txt")
                 return Version;
             if (path == "/releases/")
-                return "<html><body>りすにんぐついったー " + Version + "</body></html>";
-            if (path == "/oauth/authorize")
-            {
-                if (args.TryGetValue("oauth_token", out key) && tokens.TryGetValue(key, out token) && token[1] != null)
-                    return "<html><body>@" + screenName + " として許可しました。PIN: <b id=\"pin\">" + token[1] + "</b></body></html>";
-                status = 404;
-                return "<html><body>このページは無効です。</body></html>";
-            }
+                return "<html>りすにんぐついったー " + Version + "</html>";
+            if (path == "/oauth/authorize" && args.TryGetValue("oauth_token", out key) && tokens.TryGetValue(key, out token) && token[1] != null)
+                return "<html>@" + screenName + " として許可しました。PIN: <b id=\"pin\">" + token[1] + "</b></html>";
 
             foreach (Match m in Regex.Matches(request.Headers["Authorization"] ?? "", "(\\w+)=\"([^\"]*)\""))
                 args[m.Groups[1].Value] = Uri.UnescapeDataString(m.Groups[2].Value);
@@ -95,14 +80,14 @@ namespace Stubs
             if (!known || !Verify(request, args, token == null ? "" : token[0]))
             {
                 status = 401;
-                return Error(path, "Could not authenticate you.");
+                return Error("Could not authenticate you.");
             }
 
             switch (request.HttpMethod + " " + path)
             {
                 case "POST /oauth/request_token":
                     key = Guid.NewGuid().ToString("N");
-                    tokens[key] = new string[] { Guid.NewGuid().ToString("N"), random.Next(1000000, 10000000).ToString() };
+                    tokens[key] = new string[] { Guid.NewGuid().ToString("N"), new Random().Next(1000000, 10000000).ToString() };
                     Console.WriteLine("Authorize page: " + root + "oauth/authorize?oauth_token=" + key);
                     return "oauth_token=" + key + "&oauth_token_secret=" + tokens[key][0] + "&oauth_callback_confirmed=true";
                 case "POST /oauth/access_token":
@@ -117,32 +102,31 @@ namespace Stubs
                     tokens[key] = new string[] { Guid.NewGuid().ToString("N"), null };
                     return "oauth_token=" + key + "&oauth_token_secret=" + tokens[key][0] + "&user_id=1&screen_name=" + screenName;
                 case "GET /1/account/verify_credentials.xml":
-                    return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><user><id>1</id><screen_name>" + screenName + "</screen_name></user>";
+                    return "<user><id>1</id><screen_name>" + screenName + "</screen_name></user>";
                 case "POST /1/statuses/update.xml":
-                    string text;
+                    string text, latest = null;
                     args.TryGetValue("status", out text);
-                    string latest = null;
-                    foreach (string s in statuses.Values)
+                    foreach (string s in Statuses.Values)
                         latest = s;
                     if (text == null || text.Length > 140 || text == latest)
                     {
                         status = 403;
-                        return Error(path, text == latest ? "Status is a duplicate." : "Status is over 140 characters.");
+                        return Error(text == latest ? "Status is a duplicate." : "Status is over 140 characters.");
                     }
-                    statuses[++lastId] = text;
+                    Statuses[++lastId] = text;
                     return Status(lastId);
             }
 
             long id;
             Match destroy = Regex.Match(path, "^/1/statuses/destroy/(\\d+)\\.xml$");
-            if (request.HttpMethod == "DELETE" && destroy.Success && long.TryParse(destroy.Groups[1].Value, out id) && statuses.ContainsKey(id))
+            if (request.HttpMethod == "DELETE" && destroy.Success && long.TryParse(destroy.Groups[1].Value, out id) && Statuses.ContainsKey(id))
             {
                 string deleted = Status(id);
-                statuses.Remove(id);
+                Statuses.Remove(id);
                 return deleted;
             }
             status = 404;
-            return Error(path, "Not found.");
+            return Error("Not found.");
         }
 
         /// <summary>RFC 5849 3.4: the signature base string, signed with the consumer secret and the token secret.</summary>
@@ -158,19 +142,19 @@ namespace Stubs
             string signature;
             using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes("YOUR_CONSUMER_SECRET&" + Uri.EscapeDataString(tokenSecret))))
                 signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.ASCII.GetBytes(signatureBase)));
-            string consumerKey;
+            string consumerKey, sent;
             return args.TryGetValue("oauth_consumer_key", out consumerKey) && consumerKey == "YOUR_CONSUMER_KEY"
-                && args.ContainsKey("oauth_signature") && args["oauth_signature"] == signature;
+                && args.TryGetValue("oauth_signature", out sent) && sent == signature;
         }
 
         private string Status(long id)
         {
-            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><status><id>" + id + "</id><text>" + SecurityElement.Escape(statuses[id]) + "</text></status>";
+            return "<status><id>" + id + "</id><text>" + SecurityElement.Escape(Statuses[id]) + "</text></status>";
         }
 
-        private static string Error(string path, string message)
+        private static string Error(string message)
         {
-            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><hash><request>" + path + "</request><error>" + message + "</error></hash>";
+            return "<hash><error>" + message + "</error></hash>";
         }
     }
 }

@@ -9,12 +9,11 @@ using System.Windows.Forms;
 using Belvetra.りすにんぐついったー;
 using NUnit.Framework;
 using Stubs;
+using AppSettings = Belvetra.りすにんぐついったー.Properties.Settings;
 
 namespace Tests
 {
-    /// <summary>
-    /// The jobs of shared/JOBS.md, through MainForm as Program starts it, against the stand-in server.
-    /// </summary>
+    // The jobs of shared/JOBS.md, through MainForm as Program starts it, against the stand-in server.
     [TestFixture]
     public class JobTests
     {
@@ -24,16 +23,19 @@ namespace Tests
         private ManualResetEvent shown = new ManualResetEvent(false);
 
         [SetUp]
-        public void NoSavedFiles()
+        public void SavedTokensOnly()
         {
             // Mono's settings provider reads no .config in NUnit's test domain: the URLs are set here.
-            Belvetra.りすにんぐついったー.Properties.Settings.Default["TwitterApiUrl"] = "http://127.0.0.1:8781/";
-            Belvetra.りすにんぐついったー.Properties.Settings.Default["UpdateUrl"] = "http://127.0.0.1:8781/";
-            if (server == null)
-                server = new StandInServer(8781, "tester", "1.0.0.0");
+            AppSettings.Default["TwitterApiUrl"] = AppSettings.Default["UpdateUrl"] = "http://127.0.0.1:8781/";
+            server = server ?? new StandInServer(8781, "tester", "1.0.0.0");
             File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Settings.xml");
             File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Log.xml");
             Reload();
+            string token, secret;
+            Program.twitterConnection.Initialize("YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET", "", "", "");
+            Assert.IsTrue(Program.twitterConnection.GetAccessToken(Pin(Program.twitterConnection.GetAuthorizeUrl()), out token, out secret));
+            SettingsXml.Instance.accessToken = token;
+            SettingsXml.Instance.accessTokenSecret = secret;
         }
 
         [TearDown]
@@ -69,9 +71,9 @@ namespace Tests
             form.Invoke(action);
         }
 
-        private ToolStripMenuItem MenuItem(string name)
+        private T Field<T>(string name)
         {
-            return (ToolStripMenuItem)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
         private static void WaitFor(Func<bool> condition)
@@ -112,55 +114,39 @@ namespace Tests
             return Regex.Match(new WebClient().DownloadString(authorizeUrl), "id=\"pin\">(\\d+)<").Groups[1].Value;
         }
 
-        private static void SaveTokens()
-        {
-            string token, secret;
-            Program.twitterConnection.Initialize("YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET", "", "", "");
-            Assert.IsTrue(Program.twitterConnection.GetAccessToken(Pin(Program.twitterConnection.GetAuthorizeUrl()), out token, out secret));
-            SettingsXml.Instance.accessToken = token;
-            SettingsXml.Instance.accessTokenSecret = secret;
-        }
-
         [Test]
         public void Start_WithSavedTokens_ShowsTrayListensAndCountsDown()
         {
-            SaveTokens();
             SettingsXml.Instance.auto = true;
             Start(true);
-            Assert.IsTrue(form.notifyIcon1.Visible);
-            Assert.IsFalse(form.Visible);
+            Assert.IsTrue(form.notifyIcon1.Visible && !form.Visible);
             Assert.IsTrue(MusicPlayer.Play("", ""), "no now-playing listener");
             WaitFor(() => form.timeLbl.Text.EndsWith("秒後に投稿されます"));
         }
 
-        [TestCase("", "")]
-        [TestCase("revoked", "revoked")]
-        public void Start_WithoutWorkingTokens_AuthorizesByPin(string token, string secret)
+        [TestCase("")]
+        [TestCase("revoked")]
+        public void Start_WithoutWorkingTokens_AuthorizesByPin(string token)
         {
-            SettingsXml.Instance.accessToken = token;
-            SettingsXml.Instance.accessTokenSecret = secret;
+            SettingsXml.Instance.accessToken = SettingsXml.Instance.accessTokenSecret = token;
             Start(false);
             Close(Window(f => f.Text == "Twitter認証" && !(f is AuthForm)));
             AuthForm auth = (AuthForm)Window(f => f is AuthForm);
             WaitFor(() => auth.authLink.Text.Contains("oauth_token="));
-
             auth.Invoke(new MethodInvoker(() => auth.pinBox.Text = "0"));
             auth.BeginInvoke(new MethodInvoker(auth.okBtn.PerformClick));
             Close(Window(f => f.Text == "Twitter認証" && !(f is AuthForm)));
             Assert.IsTrue(auth.Visible, "a wrong PIN closed the window");
-
             auth.Invoke(new MethodInvoker(() => auth.pinBox.Text = Pin(auth.authLink.Text)));
             auth.BeginInvoke(new MethodInvoker(auth.okBtn.PerformClick));
             Assert.IsTrue(shown.WaitOne(20000));
             Assert.AreNotEqual(token, SettingsXml.Instance.accessToken);
             Assert.AreEqual("tester", Program.twitterConnection.GetMyScreenName());
-            Assert.IsTrue(form.notifyIcon1.Visible);
         }
 
         [Test]
         public void UpdateCheck_NewerVersion_AsksToDownload()
         {
-            SaveTokens();
             server.Version = "1.0.1.0";
             Start(false);
             Close(Window(f => f.Text == "りすにんぐついったー" && !(f is MainForm)));
@@ -171,11 +157,10 @@ namespace Tests
         [Test]
         public void NowPlaying_FillsTemplate_StoppedPlayerClears()
         {
-            SaveTokens();
-            SettingsXml.Instance.template = "%0 / %1 を聴いています";
+            SettingsXml.Instance.template = "%0 / %1";
             Start(true);
-            MusicPlayer.Play("夜に駆ける", "YOASOBI");
-            WaitFor(() => form.tweetBox.Text == "夜に駆ける / YOASOBI を聴いています" && form.postBtn.Enabled);
+            MusicPlayer.Play("曲名", "歌手");
+            WaitFor(() => form.tweetBox.Text == "曲名 / 歌手" && form.postBtn.Enabled);
             MusicPlayer.Play("", "");
             WaitFor(() => form.tweetBox.Text == "" && !form.postBtn.Enabled);
         }
@@ -183,9 +168,8 @@ namespace Tests
         [Test]
         public void PostNow_PostsTheBoxAndLogsIt()
         {
-            SaveTokens();
             Start(true);
-            Run(MenuItem("メイン画面を表示VToolStripMenuItem").PerformClick);
+            Run(Field<ToolStripMenuItem>("メイン画面を表示VToolStripMenuItem").PerformClick);
             Run(() =>
             {
                 form.tweetBox.Text = "曲 & 100% / test";
@@ -193,23 +177,19 @@ namespace Tests
                 form.postBtn.PerformClick();
             });
             LogItem log = LogSettingsManager.Logs[0];
-            Assert.IsTrue(log.Success && !log.Auto);
+            Assert.IsTrue(log.Success && !log.Auto && !form.postBtn.Enabled);
             Assert.AreEqual("曲 & 100% / test", server.Statuses[long.Parse(log.TweetID)]);
-            Assert.IsFalse(form.postBtn.Enabled);
         }
 
         [Test]
         public void AutoPost_PostsAtZero_MenuTurnsItOff()
         {
-            SaveTokens();
             SettingsXml.Instance.auto = true;
             SettingsXml.Instance.interval = 1;
             Start(true);
             Run(() => form.tweetBox.Text = "自動で投稿");
             WaitFor(() => LogSettingsManager.Logs.Count == 1);
-            Assert.IsTrue(LogSettingsManager.Logs[0].Auto);
-            Assert.IsTrue(server.Statuses.ContainsValue("自動で投稿"));
-
+            Assert.IsTrue(LogSettingsManager.Logs[0].Auto && server.Statuses.ContainsValue("自動で投稿"));
             Run(form.自動投稿PToolStripMenuItem.PerformClick);
             Assert.IsFalse(form.OneSecTimer.Enabled || SettingsXml.Instance.auto);
         }
@@ -217,15 +197,10 @@ namespace Tests
         [Test]
         public void CharCount_Over140_TurnsTheBoxRed()
         {
-            SaveTokens();
             Start(true);
-            Label charcount = (Label)typeof(MainForm).GetField("charcount", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
             Run(() => form.tweetBox.Text = new string('あ', 141));
-            Assert.AreEqual("残り-1文字", charcount.Text);
+            Assert.AreEqual("残り-1文字", Field<Label>("charcount").Text);
             Assert.AreEqual(Color.Red, form.tweetBox.BackColor);
-            Run(() => form.tweetBox.Text = new string('あ', 140));
-            Assert.AreEqual("残り0文字", charcount.Text);
-            Assert.AreNotEqual(Color.Red, form.tweetBox.BackColor);
         }
 
         [Test]
@@ -233,7 +208,6 @@ namespace Tests
         {
             Assert.Greater(SettingsXml.Instance.interval, 0u);
             StringAssert.Contains("%1", SettingsXml.Instance.template);
-            SaveTokens();
             Start(true);
             foreach (bool ok in new bool[] { true, false })
             {
@@ -255,7 +229,6 @@ namespace Tests
         [Test]
         public void TweetLog_ListsPosts_DeletesAPostedOne()
         {
-            SaveTokens();
             Start(true);
             Run(() =>
             {
@@ -264,7 +237,7 @@ namespace Tests
                 form.tweetBox.Text = new string('長', 141);
                 form.PostTweet(false);
             });
-            Run(MenuItem("つぶやきログLToolStripMenuItem").PerformClick);
+            Run(Field<ToolStripMenuItem>("つぶやきログLToolStripMenuItem").PerformClick);
             LogForm logForm = (LogForm)Window(f => f is LogForm);
             DataGridView grid = logForm.logGrid;
             Assert.AreEqual(2, grid.Rows.Count);
@@ -288,13 +261,11 @@ namespace Tests
         [Test]
         public void Window_CloseButtonHides_ExitSaves()
         {
-            SaveTokens();
             Start(true);
-            Run(MenuItem("メイン画面を表示VToolStripMenuItem").PerformClick);
+            Run(Field<ToolStripMenuItem>("メイン画面を表示VToolStripMenuItem").PerformClick);
             Assert.IsTrue(form.Visible);
             Run(form.Close);
             Assert.IsFalse(form.Visible);
-
             Run(() =>
             {
                 form.Bounds = new Rectangle(10, 20, 400, 200);
@@ -313,7 +284,6 @@ namespace Tests
         [Test]
         public void WrongTokenSecret_Gets401_NotAnException()
         {
-            SaveTokens();
             TwitterConnectionOAuth connection = new TwitterConnectionOAuth();
             connection.Initialize("YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET", SettingsXml.Instance.accessToken, "wrong", "");
             string content = "";

@@ -4,9 +4,7 @@ using System.Windows.Forms;
 
 namespace Belvetra.りすにんぐついったー
 {
-    /// <summary>
-    /// Twitter認証(PIN方式)
-    /// </summary>
+    /// <summary>Twitter認証(PIN方式)</summary>
     public class AuthForm : System.Windows.Forms.Form
     {
 

@@ -5,9 +5,7 @@ using System.Windows.Forms;
 
 namespace Belvetra.りすにんぐついったー
 {
-    /// <summary>
-    /// つぶやきログ(投稿したつぶやきの一覧と削除)
-    /// </summary>
+    /// <summary>つぶやきログ(投稿したつぶやきの一覧と削除)</summary>
     public class LogForm : System.Windows.Forms.Form
     {
 
@@ -19,43 +17,24 @@ namespace Belvetra.りすにんぐついったー
         }
 
         internal System.Windows.Forms.DataGridView logGrid;
-        private System.Windows.Forms.DataGridViewTextBoxColumn dateColumn;
-        private System.Windows.Forms.DataGridViewTextBoxColumn tweetColumn;
-        private System.Windows.Forms.DataGridViewTextBoxColumn autoColumn;
-        private System.Windows.Forms.DataGridViewTextBoxColumn successColumn;
-        private System.Windows.Forms.DataGridViewButtonColumn deleteColumn;
         private void InitializeComponent()
         {
             this.logGrid = new System.Windows.Forms.DataGridView();
-            this.dateColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this.tweetColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this.autoColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this.successColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this.deleteColumn = new System.Windows.Forms.DataGridViewButtonColumn();
             ((System.ComponentModel.ISupportInitialize)(this.logGrid)).BeginInit();
             this.SuspendLayout();
             this.logGrid.AllowUserToAddRows = false;
             this.logGrid.AllowUserToDeleteRows = false;
-            this.logGrid.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
-            this.dateColumn,
-            this.tweetColumn,
-            this.autoColumn,
-            this.successColumn,
-            this.deleteColumn});
+            this.logGrid.Columns.Add("dateColumn", "日時");
+            this.logGrid.Columns.Add("tweetColumn", "つぶやき");
+            this.logGrid.Columns.Add("autoColumn", "投稿");
+            this.logGrid.Columns.Add("successColumn", "結果");
+            this.logGrid.Columns.Add(new System.Windows.Forms.DataGridViewButtonColumn());
+            this.logGrid.Columns[1].AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
             this.logGrid.Dock = System.Windows.Forms.DockStyle.Fill;
             this.logGrid.ReadOnly = true;
             this.logGrid.RowHeadersVisible = false;
             this.logGrid.CellContentClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.logGrid_CellContentClick);
-            this.dateColumn.HeaderText = "日時";
-            this.dateColumn.Width = 120;
-            this.tweetColumn.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
-            this.tweetColumn.HeaderText = "つぶやき";
-            this.autoColumn.HeaderText = "投稿";
-            this.autoColumn.Width = 50;
-            this.successColumn.HeaderText = "結果";
-            this.successColumn.Width = 50;
-            this.deleteColumn.Width = 50;
-            this.ClientSize = new System.Drawing.Size(520, 260);
+            this.ClientSize = new System.Drawing.Size(560, 260);
             this.Controls.Add(this.logGrid);
             this.Name = "LogForm";
             this.Text = "つぶやきログ";
@@ -68,9 +47,7 @@ namespace Belvetra.りすにんぐついったー
 
         private static LogForm instance;
 
-        /// <summary>
-        /// ログ画面を開きます(開いていれば前面に出します)
-        /// </summary>
+        /// <summary>ログ画面を開きます(開いていれば前面に出します)</summary>
         public static void ShowForm()
         {
             if (instance == null || instance.IsDisposed)
@@ -84,9 +61,6 @@ namespace Belvetra.りすにんぐついったー
             }
         }
 
-        /// <summary>
-        /// 開いているログ画面に1件追加します
-        /// </summary>
         internal static void AddLog(LogItem log)
         {
             if (instance != null && !instance.IsDisposed)

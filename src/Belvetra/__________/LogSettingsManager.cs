@@ -5,9 +5,7 @@ using System.Xml.Serialization;
 
 namespace Belvetra.りすにんぐついったー
 {
-    /// <summary>
-    /// つぶやきログ(設定ファイルと同じフォルダの Log.xml に保存します)
-    /// </summary>
+    /// <summary>つぶやきログ(設定ファイルと同じフォルダの Log.xml に保存します)</summary>
     public static class LogSettingsManager
     {
         private static readonly string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log.xml");

@@ -5,9 +5,7 @@ using System.Windows.Forms;
 
 namespace Belvetra.りすにんぐついったー
 {
-    /// <summary>
-    /// 音楽プレイヤーが MSN Messenger に送る「再生中の曲」のメッセージ(WM_COPYDATA)を受け取ります
-    /// </summary>
+    /// <summary>音楽プレイヤーが MSN Messenger に送る「再生中の曲」のメッセージ(WM_COPYDATA)を受け取ります</summary>
     public class MsnCommandListener : IDisposable
     {
         public class ReceiveMsnCommandEventArgs : EventArgs
@@ -18,7 +16,6 @@ namespace Belvetra.りすにんぐついったー
 
         public delegate void OnReceiveMsnCommandEventHandler(ReceiveMsnCommandEventArgs e);
 
-        /// <summary>リスナーのスレッドで発生します</summary>
         public event OnReceiveMsnCommandEventHandler ReceiveMsnCommand;
 
         [StructLayout(LayoutKind.Sequential)]
@@ -29,9 +26,7 @@ namespace Belvetra.りすにんぐついったー
             public IntPtr lpData;
         }
 
-        /// <summary>
-        /// プレイヤーが FindWindowEx で探す "MsnMsgrUIManager" クラスの隠しウィンドウ
-        /// </summary>
+        /// <summary>プレイヤーが FindWindowEx で探す "MsnMsgrUIManager" クラスの隠しウィンドウ</summary>
         private class MsnWindow : Control
         {
             private MsnCommandListener listener;
@@ -86,8 +81,7 @@ namespace Belvetra.りすにんぐついったー
 
         private void Receive(string message)
         {
-            // 例: "\0Music\01\0{0} - {1}\0Title\0Artist\0Album\0WMContentID\0"
-            // 区切りは「\」と「0」の2文字で、プレイヤー、カテゴリ、有効フラグ、書式、書式の引数の順
+            // 例: "\0Music\01\0{0} - {1}\0Title\0Artist\0Album\0WMContentID\0"(プレイヤー、カテゴリ、有効フラグ、書式、引数)
             string[] fields = message.Split(new string[] { "\\0" }, StringSplitOptions.None);
             if (fields.Length > 5 && fields[1] == "Music" && ReceiveMsnCommand != null)
             {

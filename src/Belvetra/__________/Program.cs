@@ -7,9 +7,6 @@ namespace Belvetra.りすにんぐついったー
     {
         internal static TwitterConnectionOAuth twitterConnection = new TwitterConnectionOAuth();
 
-        /// <summary>
-        /// アプリケーションのメイン エントリ ポイントです。
-        /// </summary>
         [STAThread]
         static void Main()
         {

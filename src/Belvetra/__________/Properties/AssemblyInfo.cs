@@ -2,6 +2,5 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 
 [assembly: AssemblyTitle("りすにんぐついったー")]
-[assembly: AssemblyProduct("りすにんぐついったー")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: InternalsVisibleTo("Tests")]
