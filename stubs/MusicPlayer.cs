@@ -1,7 +1,6 @@
-// Stand-in for a music player that announces its song to MSN Messenger's "now playing" (WM_COPYDATA to the
-// window of class "MsnMsgrUIManager"). Under Mono no other process can reach the program's window, so this
-// runs the stand-in server and the program's own Main in one process, and sends each line read from
-// standard input ("title<TAB>artist"; an empty line: the player stopped) to the program's window.
+// Stand-in for a music player announcing its song to MSN Messenger (WM_COPYDATA to the "MsnMsgrUIManager"
+// window). No other process can reach the program's window under Mono, so this runs the server and the
+// program's Main in one process and sends each stdin line ("title<TAB>artist"; empty: stopped) to it.
 using System;
 using System.Collections;
 using System.Reflection;
@@ -27,8 +26,7 @@ namespace Stubs
             typeof(Belvetra.りすにんぐついったー.MainForm).Assembly.EntryPoint.Invoke(null, null);
         }
 
-        // Sends the song (both blank: stopped) as a player does. Mono's SendMessage to another thread's window
-        // returns before the window reads it, so the message's memory is left to the process.
+        // Mono's SendMessage to another thread's window returns before the window reads it: the memory is kept.
         public static bool Play(string title, string artist)
         {
             IntPtr handle = IntPtr.Zero;

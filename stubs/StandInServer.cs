@@ -1,6 +1,5 @@
-// Stand-in for Twitter's API v1 with its OAuth sign-in by PIN, and for the program's update site: an HTTP
-// server on 127.0.0.1 that keeps its tokens and statuses in memory and checks the HMAC-SHA1 signature of
-// every signed request against the application's consumer secret and the token's secret.
+// Stand-in for Twitter's API v1, its OAuth sign-in by PIN and the program's update site: an HTTP server on
+// 127.0.0.1 with tokens and statuses in memory, checking each request's HMAC-SHA1 signature.
 using System;
 using System.Collections.Generic;
 using System.IO;

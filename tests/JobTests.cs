@@ -28,8 +28,8 @@ namespace Tests
             // Mono's settings provider reads no .config in NUnit's test domain: the URLs are set here.
             AppSettings.Default["TwitterApiUrl"] = AppSettings.Default["UpdateUrl"] = "http://127.0.0.1:8781/";
             server = server ?? new StandInServer(8781, "tester", "1.0.0.0");
-            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Settings.xml");
-            File.Delete(AppDomain.CurrentDomain.BaseDirectory + "Log.xml");
+            foreach (string file in new string[] { "Settings.xml", "Log.xml" })
+                File.Delete(AppDomain.CurrentDomain.BaseDirectory + file);
             Reload();
             string token, secret;
             Program.twitterConnection.Initialize("YOUR_CONSUMER_KEY", "YOUR_CONSUMER_SECRET", "", "", "");
@@ -142,6 +142,17 @@ namespace Tests
             Assert.IsTrue(shown.WaitOne(20000));
             Assert.AreNotEqual(token, SettingsXml.Instance.accessToken);
             Assert.AreEqual("tester", Program.twitterConnection.GetMyScreenName());
+        }
+
+        [Test]
+        public void Authorization_Cancelled_EndsTheProgram()
+        {
+            SettingsXml.Instance.accessToken = "";
+            Start(false);
+            Close(Window(f => f.Text == "Twitter認証" && !(f is AuthForm)));
+            AuthForm auth = (AuthForm)Window(f => f is AuthForm);
+            auth.BeginInvoke(new MethodInvoker(auth.cancelBtn.PerformClick));
+            Assert.IsTrue(uiThread.Join(10000));
         }
 
         [Test]

@@ -51,6 +51,8 @@ namespace Belvetra.りすにんぐついったー
             this.cancelBtn.Text = "キャンセル";
             this.AcceptButton = this.okBtn;
             this.CancelButton = this.cancelBtn;
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6.0F, 12.0F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(400, 133);
             this.Controls.AddRange(new System.Windows.Forms.Control[] { this.label1, this.authLink, this.label2, this.pinBox, this.okBtn, this.cancelBtn });
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;

@@ -34,6 +34,8 @@ namespace Belvetra.りすにんぐついったー
             this.logGrid.ReadOnly = true;
             this.logGrid.RowHeadersVisible = false;
             this.logGrid.CellContentClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.logGrid_CellContentClick);
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6.0F, 12.0F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(560, 260);
             this.Controls.Add(this.logGrid);
             this.Name = "LogForm";

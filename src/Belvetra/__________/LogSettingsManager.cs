@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 
 namespace Belvetra.りすにんぐついったー
 {
-    /// <summary>つぶやきログ(設定ファイルと同じフォルダの Log.xml に保存します)</summary>
+    /// <summary>つぶやきログ(設定の隣の Log.xml)</summary>
     public static class LogSettingsManager
     {
         private static readonly string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log.xml");

@@ -51,6 +51,8 @@ namespace Belvetra.りすにんぐついったー
             this.cancelBtn.Size = new System.Drawing.Size(75, 23);
             this.cancelBtn.Text = "キャンセル";
             this.cancelBtn.Click += new System.EventHandler(this.cancelBtn_Click);
+            this.AutoScaleDimensions = new System.Drawing.SizeF(6.0F, 12.0F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(350, 149);
             this.Controls.AddRange(new System.Windows.Forms.Control[] { this.label1, this.intervalBox, this.label2, this.templateBox, this.okBtn, this.cancelBtn });
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;

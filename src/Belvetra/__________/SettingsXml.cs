@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 
 namespace Belvetra.りすにんぐついったー
 {
-    /// <summary>設定(実行ファイルと同じフォルダの Settings.xml に保存します)</summary>
+    /// <summary>設定(実行ファイルの隣の Settings.xml)</summary>
     public class SettingsXml
     {
         private static readonly string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings.xml");
