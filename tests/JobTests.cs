@@ -163,6 +163,9 @@ namespace Tests
             Close(Window(f => f.Text == "りすにんぐついったー" && !(f is MainForm)));
             server.Version = "1.0.0.0";
             Assert.IsTrue(shown.WaitOne(20000));
+            Exit();
+            AppSettings.Default["UpdateUrl"] = "http://127.0.0.1:1/";
+            Start(true);
         }
 
         [Test]

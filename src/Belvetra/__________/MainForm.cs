@@ -285,6 +285,7 @@ namespace Belvetra.りすにんぐついったー
             {
                 //ポーズと「Sending」を表示
                 this.OneSecTimer.Stop();
+                postBtn.Enabled = false;
                 this.timeLbl.Text = "Sending...";
 
                 //「Sending」が表示されないのを防ぐために処理を受け渡す
@@ -322,6 +323,7 @@ namespace Belvetra.りすにんぐついったー
                 {
                     //失敗...
                     this.notifyIcon1.ShowBalloonTip(0, "投稿に失敗しました", tweet, ToolTipIcon.Error);
+                    postBtn.Enabled = true;
                     // isPosted means an attempt was made, not that it succeeded. On failure,
                     // Success and DeleteBtn stay at their defaults.
                     isPosted = true;
@@ -408,7 +410,13 @@ namespace Belvetra.りすにんぐついったー
             Version myVersion = imyAssembly.GetName().Version;
 
             WebClient client = new WebClient();
-            Version remoteVersion = new Version(client.DownloadString(Properties.Settings.Default.UpdateUrl + "version.txt"));
+            Version remoteVersion = myVersion;
+            try
+            {
+                remoteVersion = new Version(client.DownloadString(Properties.Settings.Default.UpdateUrl + "version.txt"));
+            }
+            catch
+            { }
             client.Dispose();
 
             if (remoteVersion > myVersion)
@@ -581,6 +589,7 @@ namespace Belvetra.りすにんぐついったー
             SettingsXml settings = SettingsXml.Instance;
 
             this.Bounds = settings.bouds;
+            this.interval = settings.interval;
             // Setting Checked raises CheckedChanged, which writes the value back to settings.
             自動投稿PToolStripMenuItem.Checked = settings.auto;
         }
