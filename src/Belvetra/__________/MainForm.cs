@@ -26,7 +26,7 @@ namespace Belvetra.りすにんぐついったー
         {
             if (disposing)
             {
-                if ((components != null))
+                if (components != null)
                 {
                     components.Dispose();
                 }
@@ -173,7 +173,7 @@ namespace Belvetra.りすにんぐついったー
             //
             //postBtn
             //
-            this.postBtn.Anchor = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Right);
+            this.postBtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             this.postBtn.Enabled = false;
             this.postBtn.Location = new System.Drawing.Point(272, 94);
             this.postBtn.Name = "postBtn";
@@ -185,7 +185,7 @@ namespace Belvetra.りすにんぐついったー
             //
             //timeLbl
             //
-            this.timeLbl.Anchor = (AnchorStyles)(AnchorStyles.Bottom | AnchorStyles.Left);
+            this.timeLbl.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             this.timeLbl.AutoSize = true;
             this.timeLbl.Location = new System.Drawing.Point(2, 105);
             this.timeLbl.Name = "timeLbl";
@@ -195,7 +195,7 @@ namespace Belvetra.りすにんぐついったー
             //tweetBox
             //
             this.tweetBox.AcceptsReturn = true;
-            this.tweetBox.Anchor = (AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Bottom) | AnchorStyles.Left) | AnchorStyles.Right);
+            this.tweetBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this.tweetBox.Location = new System.Drawing.Point(1, 21);
             this.tweetBox.Multiline = true;
             this.tweetBox.Name = "tweetBox";
@@ -212,7 +212,7 @@ namespace Belvetra.りすにんぐついったー
             //
             //charcount
             //
-            this.charcount.Anchor = (AnchorStyles)(AnchorStyles.Top | AnchorStyles.Right);
+            this.charcount.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.charcount.Location = new System.Drawing.Point(257, 7);
             this.charcount.Name = "charcount";
             this.charcount.Size = new System.Drawing.Size(90, 12);
