@@ -406,8 +406,7 @@ namespace Belvetra.りすにんぐついったー
             this.Visible = false;
 
             //アップデート確認
-            System.Reflection.Assembly imyAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            Version myVersion = imyAssembly.GetName().Version;
+            Version myVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
             WebClient client = new WebClient();
             Version remoteVersion = myVersion;
